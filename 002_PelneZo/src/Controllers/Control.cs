@@ -348,9 +348,10 @@ namespace PelneZo.Controllers
                 _data.DebugStatus = GetTimerLocalTime () + " " + _data.UtcGpsTimer.ToLocalTime ().ToShortTimeString ()
                 + " " + _data.TimerStartSW + " " + _timeResult.StopwatchDelta;
                 // Starting a second tick loop is avoided when the timer is already running in this
-                // session.
+                // session; the saved running state relaunches the timer once.
                 if (_relaunchTimer)
                 {
+                    _relaunchTimer = false;
                     _data.TimerRunning = true;
                     Device.StartTimer (TimeSpan.FromMilliseconds (100), TimerTick);
                 }
