@@ -1,8 +1,11 @@
 // Stand-in for the phone's main thread: one thread running posted work in order, with its own
-// SynchronizationContext, so the app's awaits and timer ticks come back to it. It counts the app's
-// async void handlers that are still running, so the host can wait until they are done.
+// SynchronizationContext, so the app's awaits and timer ticks come back to it. Timers are kept by
+// the loop itself. It counts the app's async void handlers that are still running, so the host can
+// wait until they are done.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 namespace PelneZoHost
@@ -10,20 +13,33 @@ namespace PelneZoHost
 	public class MainLoop : SynchronizationContext
 	{
 		private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
+		// Touched on the loop thread only.
+		private readonly List<KeyValuePair<DateTime, Action>> _timers = new List<KeyValuePair<DateTime, Action>>();
 		private readonly Thread _thread;
 		private int _operations;
 
 		public MainLoop()
 		{
-			_thread = new Thread(() =>
+			_thread = new Thread(Run) { IsBackground = true };
+			_thread.Start();
+		}
+
+		private void Run()
+		{
+			SetSynchronizationContext(this);
+			while (true)
 			{
-				SetSynchronizationContext(this);
-				foreach (var action in _queue.GetConsumingEnumerable())
+				var wait = _timers.Count == 0 ? Timeout.InfiniteTimeSpan : _timers.Min(t => t.Key) - DateTime.UtcNow;
+				if (_queue.TryTake(out var action, wait < TimeSpan.Zero ? TimeSpan.Zero : wait))
 				{
 					action();
 				}
-			}) { IsBackground = true };
-			_thread.Start();
+				foreach (var timer in _timers.Where(t => t.Key <= DateTime.UtcNow).ToList())
+				{
+					_timers.Remove(timer);
+					timer.Value();
+				}
+			}
 		}
 
 		public bool IsCurrent => Thread.CurrentThread == _thread;
@@ -31,6 +47,15 @@ namespace PelneZoHost
 		public bool Busy => Volatile.Read(ref _operations) > 0;
 
 		public override void Post(SendOrPostCallback d, object state) => _queue.Add(() => d(state));
+
+		/// <summary>
+		/// Runs the action on the loop once the delay has passed.
+		/// </summary>
+		public void PostAfter(TimeSpan delay, Action action)
+		{
+			var due = DateTime.UtcNow + delay;
+			_queue.Add(() => _timers.Add(new KeyValuePair<DateTime, Action>(due, action)));
+		}
 
 		public override void Send(SendOrPostCallback d, object state) => Invoke(() => d(state));
 

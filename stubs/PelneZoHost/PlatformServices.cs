@@ -45,13 +45,13 @@ namespace PelneZoHost
 		/// </summary>
 		public void StartTimer(TimeSpan interval, Func<bool> callback)
 		{
-			Task.Delay(interval).ContinueWith(_ => _loop.Post(__ =>
+			_loop.PostAfter(interval, () =>
 			{
 				if (callback())
 				{
 					StartTimer(interval, callback);
 				}
-			}, null));
+			});
 		}
 
 		public string RuntimePlatform => Device.Android;
