@@ -2,6 +2,7 @@
 // touches on the page, found in the page's visual tree. The page is read back as text.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -157,7 +158,7 @@ namespace PelneZoHost
 			return text.ToString();
 		}
 
-		private System.Collections.Generic.IEnumerable<T> Views<T>() => Page.Descendants().OfType<T>();
+		private IEnumerable<T> Views<T>() => Page.Descendants().OfType<T>();
 
 		private void WaitIdle()
 		{
