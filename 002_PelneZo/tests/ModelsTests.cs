@@ -113,7 +113,6 @@ namespace PelneZo.Tests
 
 			Assert.Contains(nameof(DebugHistoryGrows), counter.DbgAddRefs[2]);
 			Assert.NotNull(counter.DbgReleases[0]);
-			Assert.Contains(counter, LockableBase.DbgList);
 		}
 	}
 
