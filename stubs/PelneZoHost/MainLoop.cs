@@ -29,8 +29,13 @@ namespace PelneZoHost
 			SetSynchronizationContext(this);
 			while (true)
 			{
-				var wait = _timers.Count == 0 ? Timeout.InfiniteTimeSpan : _timers.Min(t => t.Key) - DateTime.UtcNow;
-				if (_queue.TryTake(out var action, wait < TimeSpan.Zero ? TimeSpan.Zero : wait))
+				var wait = Timeout.InfiniteTimeSpan;
+				if (_timers.Count > 0)
+				{
+					var left = _timers.Min(t => t.Key) - DateTime.UtcNow;
+					wait = left < TimeSpan.Zero ? TimeSpan.Zero : left;
+				}
+				if (_queue.TryTake(out var action, wait))
 				{
 					action();
 				}
