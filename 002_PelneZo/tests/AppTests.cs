@@ -54,6 +54,21 @@ namespace PelneZo.Tests
 		}
 
 		[Fact]
+		public async Task SlowFinalSyncIsNotUsed()
+		{
+			// Every answer takes 300 ms, over the 200 ms cap of the final sync on Start.
+			await NetworkSyncTests.WithSlowServer(() =>
+			{
+				var phone = NewPhone();
+				Assert.True(phone.Page.Data.TimeSynced);
+				phone.Run("switch 2 on");
+				phone.Run("press Start");
+				Assert.EndsWith(" !", phone.Page.Data.Status);
+				return Task.CompletedTask;
+			});
+		}
+
+		[Fact]
 		public void TappedRowPastesAsKnownCode()
 		{
 			var phone = NewPhone();

@@ -54,6 +54,34 @@ namespace PelneZo.Tests
 			Assert.StartsWith("Sync exception", _data.Status);
 		}
 
+		/// <summary>
+		/// Runs the action against 127.0.0.4, which hands each request on to the server that
+		/// NTP_SERVER names and answers 300 ms late.
+		/// </summary>
+		internal static async Task WithSlowServer(Func<Task> action)
+		{
+			var server = Environment.GetEnvironmentVariable("NTP_SERVER");
+			using (var relay = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.4"), 123)))
+			{
+				// Ends when the relay is disposed.
+				_ = Task.Run(async () =>
+				{
+					while (true)
+					{
+						var request = await relay.ReceiveAsync();
+						await Task.Delay(300);
+						using (var upstream = new UdpClient(server, 123))
+						{
+							await upstream.SendAsync(request.Buffer, request.Buffer.Length);
+							var answer = await upstream.ReceiveAsync();
+							await relay.SendAsync(answer.Buffer, answer.Buffer.Length, request.RemoteEndPoint);
+						}
+					}
+				});
+				await WithServer("127.0.0.4", action);
+			}
+		}
+
 		internal static async Task WithServer(string server, Func<Task> action)
 		{
 			var saved = Environment.GetEnvironmentVariable("NTP_SERVER");

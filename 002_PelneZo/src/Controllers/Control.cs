@@ -52,8 +52,8 @@ namespace PelneZo.Controllers
             // Zero ticks means no source answered; the previous _timeResult stays in use.
             if (lastResult != null && lastResult.LocalTime.Ticks != 0)
             {
-                // maxLatency 0 means no limit. A result over the limit still replaces _timeResult
-                // and counts as success, but does not mark the clock synced or update the status.
+                // maxLatency 0 means no limit. A result over the limit is dropped: _timeResult, the
+                // synced flag and the status stay as they were, and the sync counts as failed.
                 if (maxLatency == 0 || lastResult.Latency < maxLatency)
                 {
                     // Milliseconds since year 1 plus the correction; the status shows only the
@@ -68,10 +68,10 @@ namespace PelneZo.Controllers
                         + dt % 100000L;
                     }
                     _data.TimeSynced = true;
+                    success = true;
+                    _timeResult = lastResult;
+                    _data.DebugStatus = "" + _timeResult.StopwatchDelta;
                 }
-                success = true;
-                _timeResult = lastResult;
-                _data.DebugStatus = "" + _timeResult.StopwatchDelta;
             }
             return success;
         }
@@ -240,7 +240,7 @@ namespace PelneZo.Controllers
                 {
                     _data.Status = "Final TimeSync...";
                     // Resyncs only if an earlier sync succeeded, with a 200 ms latency cap so a
-                    // slow answer cannot hold up the start.
+                    // slow answer does not replace the time correction.
                     syncSuccess = await TrySyncTimeAsync ();
                 }
 

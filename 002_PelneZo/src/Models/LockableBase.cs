@@ -52,13 +52,16 @@ namespace PelneZo.Models
                 var debugInfo = site + "\n" + Environment.StackTrace;
 
                 // History arrays double when full: 2, then 4, then 8 entries.
-                if (_addRefCurrent >= _addRefMax)
+                lock (this)
                 {
-                    _addRefMax = _addRefMax * 2;
-                    Array.Resize(ref _addRefs, _addRefMax);
-                }
+                    if (_addRefCurrent >= _addRefMax)
+                    {
+                        _addRefMax = _addRefMax * 2;
+                        Array.Resize(ref _addRefs, _addRefMax);
+                    }
 
-                _addRefs[_addRefCurrent++] = debugInfo;
+                    _addRefs[_addRefCurrent++] = debugInfo;
+                }
             }
 
             // The count changes only under the instance lock.
@@ -79,13 +82,16 @@ namespace PelneZo.Models
             {
                 var debugInfo = site + "\t" + Environment.StackTrace;
 
-                if (_releaseCurrent >= _releaseMax)
+                lock (this)
                 {
-                    _releaseMax = _releaseMax * 2;
-                    Array.Resize(ref _releases, _releaseMax);
-                }
+                    if (_releaseCurrent >= _releaseMax)
+                    {
+                        _releaseMax = _releaseMax * 2;
+                        Array.Resize(ref _releases, _releaseMax);
+                    }
 
-                _releases[_releaseCurrent++] = debugInfo;
+                    _releases[_releaseCurrent++] = debugInfo;
+                }
             }
 
             lock (this)
