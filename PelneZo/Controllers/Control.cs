@@ -58,14 +58,14 @@ namespace PelneZo.Controllers
                 {
                     // Milliseconds since year 1 plus the correction; the status shows only the
                     // last five digits, e.g. 63800000012345 ms gives 12345.
-                    var dt = lastResult.LocalTime.Ticks / TimeSpan.TicksPerMillisecond + lastResult.Delta;
+                    var correctedMS = lastResult.LocalTime.Ticks / TimeSpan.TicksPerMillisecond + lastResult.Delta;
 
                     if (showStatus)
                     {
                         _data.Status = lastResult.LocalTime.ToLongTimeString () + " Δ"
                         + lastResult.Delta + " L"
                         + lastResult.Latency + " "
-                        + dt % 100000L;
+                        + correctedMS % 100000L;
                     }
                     _data.TimeSynced = true;
                     success = true;

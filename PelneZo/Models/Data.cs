@@ -200,10 +200,10 @@ namespace PelneZo.Models
 			sum %= 10;
 
 			// Final sum now shows where to go to have the lowest digit be 1
-			long sum3 = (11 - sum);
+			long shift = (11 - sum);
 
 			// Now shift it to make the lowest digit 1
-			gunCode += sum3 % 10;
+			gunCode += shift % 10;
 
 			// The result stays within ±999999, so it always fits an int.
 			return (int)gunCode;
@@ -269,7 +269,7 @@ namespace PelneZo.Models
 
 		public void UpdateStarts(bool updateStatus = true)
 		{
-			int ssGunCode = 0;
+			int knownGunCode = 0;
 
 			// A blank or whitespace known code means there is no reference, with no status
 			// message.
@@ -279,7 +279,7 @@ namespace PelneZo.Models
 				{
 					// A parse failure leaves 0, which also fails the checksum below, so Status
 					// ends with the checksum message.
-					ssGunCode = Convert.ToInt32(_knownGunCode);
+					knownGunCode = Convert.ToInt32(_knownGunCode);
 				}
 				catch (Exception)
 				{
@@ -289,9 +289,9 @@ namespace PelneZo.Models
 					}
 				}
 
-				if (!ValidateGunCode(ssGunCode))
+				if (!ValidateGunCode(knownGunCode))
 				{
-					ssGunCode = 0;
+					knownGunCode = 0;
 					if (updateStatus)
 					{
 						Status = "Bad GunCode checksum";
@@ -303,10 +303,10 @@ namespace PelneZo.Models
 			{
 				// 0 means no usable reference. A valid code is never 0, since its digit sum ends
 				// in 1.
-				if (ssGunCode != 0)
+				if (knownGunCode != 0)
 				{
 					// Handle sign
-					long delta = CalculateGunCodeDeltaMS(ssGunCode, start.GunCode);
+					long delta = CalculateGunCodeDeltaMS(knownGunCode, start.GunCode);
 
 					start.TimeResult = Utils.FormatMS(delta, false);
 				}
@@ -320,7 +320,7 @@ namespace PelneZo.Models
 				}
 			}
 
-			if (ssGunCode != 0)
+			if (knownGunCode != 0)
 			{
 				if (updateStatus)
 				{
