@@ -182,7 +182,7 @@ namespace PelneZo.Models
 			long gunCode = gpsTime1970MS;
 
 			// Keep the low six digits
-			gunCode %= 1000000;
+			gunCode %= StopWatchChunk;
 
 			// Remove checksum digit
 			gunCode -= gunCode % 10;
