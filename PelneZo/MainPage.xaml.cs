@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices.ComTypes;
 using Newtonsoft.Json;
 using PelneZo.Controllers;
 using PelneZo.Models;
