@@ -336,8 +336,6 @@ namespace PelneZo.Controllers
         async Task ResetStopwatchTimer ()
         {
             await SyncTimeAsync (true);
-            // Two syncs with a pause between them; the delay keeps the second reading from having
-            // a latency over one second.
             await Task.Delay (200); // need a delay otherwise we often get a latency of over 1 sec 
             await SyncTimeAsync (true);
             if (_relaunchTimer || _data.TimerRunning)
